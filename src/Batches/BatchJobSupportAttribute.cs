@@ -267,7 +267,7 @@ namespace Hangfire.Batches
         {
             // The actual state is derived from the member sets, which is why the sets are
             // committed before this call.
-            var parentState = BatchStateMachine.GetActualBatchState(storage, connection, batchId);
+            var parentState = BatchStateMachine.GetActualBatchState(storage, connection, batchId, null, true, 0, 0, 0, 0);
             if (!parentState.IsFinal)
             {
                 return;

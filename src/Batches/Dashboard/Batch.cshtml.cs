@@ -75,7 +75,7 @@ WriteLiteral("\r\n\r\n");
 
                   awaitingContinuations.AddRange((connection.GetAllEntriesFromHash("batch:" + BatchId + ":continunations:finished:jobs") ?? Enumerable.Empty<KeyValuePair<string, string>>()).Select(x => new Tuple<string, BatchContinuationOptions>(x.Key, BatchContinuationOptions.OnAnyFinishedState)));
                   awaitingContinuations.AddRange((connection.GetAllEntriesFromHash("batch:" + BatchId + ":continunations:succeeded:jobs") ?? Enumerable.Empty<KeyValuePair<string, string>>()).Select(x => new Tuple<string, BatchContinuationOptions>(x.Key, BatchContinuationOptions.OnlyOnSucceededState)));
-                  awaitingContinuations.AddRange((connection.GetAllEntriesFromHash("batch:" + BatchId + ":continunations:jobs") ?? Enumerable.Empty<KeyValuePair<string, string>>()).Select(x => new Tuple<string, BatchContinuationOptions>(x.Key, JsonConvert.DeserializeObject<AwaitingBatchContinuationSupport.Continuation>(x.Value, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto }).Options)));
+                  awaitingContinuations.AddRange((connection.GetAllEntriesFromHash("batch:" + BatchId + ":continunations:jobs") ?? Enumerable.Empty<KeyValuePair<string, string>>()).Select(x => new Tuple<string, BatchContinuationOptions>(x.Key, (BatchContinuationOptions) JsonConvert.DeserializeObject<AwaitingBatchContinuationSupport.Continuation>(x.Value, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto }).Options)));
               }
             
    if (continuations.Count > 0)

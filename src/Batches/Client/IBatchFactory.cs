@@ -1,0 +1,7 @@
+namespace Hangfire.Batches.Client
+{
+    public interface IBatchFactory
+    {
+        void Create(BatchCreateContext context);
+    }
+}

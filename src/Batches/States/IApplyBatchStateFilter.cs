@@ -1,0 +1,7 @@
+namespace Hangfire.Batches.States
+{
+    public interface IApplyBatchStateFilter
+    {
+        void OnStateApplied(ApplyBatchStateContext context);
+    }
+}

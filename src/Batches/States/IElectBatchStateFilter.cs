@@ -1,0 +1,7 @@
+namespace Hangfire.Batches.States
+{
+    public interface IElectBatchStateFilter
+    {
+        void OnStateElection(ElectBatchStateContext context);
+    }
+}
