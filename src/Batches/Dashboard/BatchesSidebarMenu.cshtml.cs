@@ -145,7 +145,7 @@ namespace Hangfire.Batches.Dashboard
             DashboardMetrics.AddMetric(BatchesSucceeded);
             DashboardMetrics.AddMetric(BatchesCompleted);
             DashboardMetrics.AddMetric(BatchesAwaiting);
-
+            DashboardMetrics.AddMetric(BatchesAwaitingJob);
             DashboardMetrics.AddMetric(BatchesDeleted);
 
             #endregion
