@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Hangfire.States;
 using Xunit;
 
@@ -64,13 +65,13 @@ namespace Hangfire.Batches.Tests
         }
 
         [Fact]
-        public void SidebarMetrics_AreServedToTheDashboardPoller()
+        public async Task SidebarMetrics_AreServedToTheDashboardPoller()
         {
             var page = Get("/batches/started");
             Assert.Contains("data-metric=\"batches:awaiting-job\"", page);
 
             var metrics = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("metrics[]", "batches:awaiting-job") });
-            var stats = _http.PostAsync("/hangfire/stats", metrics).Result.Content.ReadAsStringAsync().Result;
+            var stats = await (await _http.PostAsync("/hangfire/stats", metrics)).Content.ReadAsStringAsync();
 
             Assert.Contains("\"batches:awaiting-job\"", stats);
         }
