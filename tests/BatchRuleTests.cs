@@ -44,16 +44,18 @@ namespace Hangfire.Batches.Tests
         [Fact]
         public void ContinuationsInsideOneAction_FindAntecedentsCreatedInIt()
         {
-            string first = null, afterBatch = null, afterJob = null, job = null;
+            string first = null, afterBatch = null, afterJob = null, job = null, jobAfterJob = null;
             var parent = BatchJob.StartNew(x =>
             {
                 first = x.StartNew(y => job = y.Enqueue(() => BatchFixture.Work()));
                 afterBatch = x.ContinueBatchWith(first, y => y.Enqueue(() => BatchFixture.Work()));
                 afterJob = x.ContinueJobWith(job, y => y.Enqueue(() => BatchFixture.Work()));
+                jobAfterJob = x.ContinueJobWith(job, () => BatchFixture.Work());
             });
 
             _f.WaitForBatch(afterBatch, "Succeeded");
             _f.WaitForBatch(afterJob, "Succeeded");
+            _f.WaitForJob(jobAfterJob, SucceededState.StateName);
             _f.WaitForBatch(parent, "Succeeded");
             Assert.Equal(new[] { "Succeeded", "Started" }, History(first));
         }
