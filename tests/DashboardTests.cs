@@ -80,12 +80,15 @@ namespace Hangfire.Batches.Tests
         public void DetailsPage_ShowsStatesAndItsCancelButtonCancels()
         {
             var batchId = BatchJob.StartNew(x => x.Schedule(() => BatchFixture.Work(), Later), "to cancel");
+            _client.ContinueBatchWith(batchId, () => BatchFixture.Work(),
+                options: BatchContinuationOptions.OnlyOnCompletedState | BatchContinuationOptions.OnlyOnDeletedState);
 
             var page = Get("/batches/" + batchId);
 
             Assert.Contains("to cancel", page);
             Assert.Contains("Started", page);
             Assert.Contains("Created", page);
+            Assert.Contains("<code>OnlyOnCompletedState, OnlyOnDeletedState</code>", page);
             Assert.Contains("data-ajax=\"/hangfire/batches/actions/cancel/" + batchId + "\"", page);
 
             Post("/batches/actions/cancel/" + batchId);
