@@ -5,6 +5,7 @@ using System.Runtime.Loader;
 using Hangfire.Batches.States;
 using Hangfire.Dashboard;
 using Hangfire.States;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Hangfire.Batches.Tests
@@ -117,6 +118,13 @@ namespace Hangfire.Batches.Tests
             var batchId = BatchJob.StartNew(x => scheduled = x.Schedule(() => BatchFixture.Work(), Later));
             var jobId = _client.ContinueBatchWith(batchId, () => BatchFixture.Work());
             Assert.Equal(AwaitingBatchState.StateName, _f.JobState(jobId));
+            using (var connection = _f.Storage.GetConnection())
+            {
+                var nextState = JsonConvert.DeserializeObject<IState>(
+                    connection.GetStateData(jobId).Data["NextState"],
+                    new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects });
+                Assert.Equal(EnqueuedState.DefaultQueue, Assert.IsType<EnqueuedState>(nextState).Queue);
+            }
 
             _client.Requeue(scheduled);
 

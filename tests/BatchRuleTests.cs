@@ -121,6 +121,22 @@ namespace Hangfire.Batches.Tests
         }
 
         [Fact]
+        public void StateChangeWithNullExpectedStates_IsNotRestricted()
+        {
+            var antecedent = BatchJob.StartNew(x => x.Schedule(() => BatchFixture.Work(), Later));
+            var next = BatchJob.ContinueBatchWith(antecedent, x => x.Enqueue(() => BatchFixture.Work()));
+
+            using (var connection = _f.Storage.GetConnection())
+            {
+                var state = new BatchStateChanger().ChangeState(new BatchStateChangeContext(
+                    _f.Storage, (Hangfire.Storage.JobStorageConnection)connection, next, new BatchStartedState(), null));
+                Assert.IsType<BatchStartedState>(state);
+            }
+
+            _f.WaitForBatch(next, "Succeeded");
+        }
+
+        [Fact]
         public void AttachWithNothing_LeavesTheBatchAlone()
         {
             var batchId = BatchJob.StartNew(x => x.Enqueue(() => BatchFixture.Work()));

@@ -66,7 +66,7 @@ namespace Hangfire.Batches
             return new Dictionary<string, string>
             {
                 { "BatchId", BatchId },
-                { "NextState", NextState.Name },
+                { "NextState", JsonConvert.SerializeObject(NextState, Formatting.None, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects }) },
                 { "Options", Options.ToString("D") }
             };
         }

@@ -25,8 +25,7 @@ namespace Hangfire.Batches.States
         }
 
         /// <summary>
-        /// Passing null for expectedStates throws here, despite the CanBeNull annotation; an empty
-        /// array means no restriction.
+        /// Null or an empty array for expectedStates means no restriction.
         /// </summary>
         public BatchStateChangeContext(
             [NotNull] JobStorage storage,
@@ -39,7 +38,7 @@ namespace Hangfire.Batches.States
             Connection = connection ?? throw new ArgumentNullException(nameof(connection));
             BatchId = batchId ?? throw new ArgumentNullException(nameof(batchId));
             NewState = newState ?? throw new ArgumentNullException(nameof(newState));
-            ExpectedStates = expectedStates ?? throw new ArgumentNullException(nameof(expectedStates));
+            ExpectedStates = expectedStates;
         }
 
         [NotNull]
