@@ -179,11 +179,11 @@ namespace Hangfire.Batches
 
         /// <summary>
         /// Equality and hashing are those of the inner connection, so a wrapper compares equal to
-        /// the connection it wraps.
+        /// itself and to the connection it wraps.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return _innerConnection.Equals(obj);
+            return ReferenceEquals(this, obj) || _innerConnection.Equals(obj);
         }
 
         public override List<string> GetAllItemsFromList(string key)

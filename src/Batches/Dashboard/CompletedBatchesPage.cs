@@ -42,6 +42,7 @@ namespace Hangfire.Batches.Dashboard
                 {
                     long total, succeeded, finished;
                     Dictionary<string, string> batchData;
+                    DateTime? succeededAt;
                     using (var connection = Storage.GetReadOnlyConnection())
                     {
                         var jobStorageConnection = connection as JobStorageConnection;
@@ -52,6 +53,7 @@ namespace Hangfire.Batches.Dashboard
                         finished = jobStorageConnection.GetSetCount("batch:" + batchId + ":finished") + jobStorageConnection.GetSetCount("batch:" + batchId + ":finished:batches");
                         total = created + pending + processing + finished + succeeded;
                         batchData = jobStorageConnection.GetAllEntriesFromHash("batch:" + batchId);
+                        succeededAt = jobStorageConnection.GetBatchState(batchId)?.CreatedAt;
                     }
                     WriteLiteral("                    <tr>\r\n");
                     if (batchData == null)
@@ -101,7 +103,6 @@ namespace Hangfire.Batches.Dashboard
                         Write(finishedPercentageRounded);
                         WriteLiteral("% Finished</span>\r\n                                    </div>\r\n                                </div>\r\n                            </td>\r\n");
                         WriteLiteral("                            <td class=\"min-width align-right\">\r\n");
-                        var succeededAt = JobHelper.DeserializeNullableDateTime((batchData.ContainsKey("CreatedAt") ? batchData["CreatedAt"] : null));
                         if (succeededAt.HasValue)
                         {
                             Write(Html.RelativeTime(succeededAt.Value));

@@ -41,6 +41,7 @@ namespace Hangfire.Batches.Dashboard
                 {
                     long total, succeeded;
                     Dictionary<string, string> batchData;
+                    DateTime? deletedAt;
                     using (var connection = Storage.GetReadOnlyConnection())
                     {
                         var jobStorageConnection = connection as JobStorageConnection;
@@ -51,6 +52,7 @@ namespace Hangfire.Batches.Dashboard
                         var finished = jobStorageConnection.GetSetCount("batch:" + batchId + ":finished") + jobStorageConnection.GetSetCount("batch:" + batchId + ":finished:batches");
                         total = created + pending + processing + succeeded + finished;
                         batchData = jobStorageConnection.GetAllEntriesFromHash("batch:" + batchId);
+                        deletedAt = jobStorageConnection.GetBatchState(batchId)?.CreatedAt;
                     }
                     WriteLiteral("                    <tr>\r\n");
                     if (batchData == null)
@@ -82,7 +84,6 @@ namespace Hangfire.Batches.Dashboard
                         Write(total);
                         WriteLiteral("</td>\r\n");
                         WriteLiteral("                            <td class=\"min-width align-right\">\r\n");
-                        var deletedAt = JobHelper.DeserializeNullableDateTime(((batchData != null) && batchData.ContainsKey("CreatedAt")) ? batchData["CreatedAt"] : null);
                         if (deletedAt.HasValue)
                         {
                             Write(Html.RelativeTime(deletedAt.Value));
