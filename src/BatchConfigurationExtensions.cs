@@ -312,21 +312,21 @@ namespace Hangfire
                 var batchId = tuple.Item1;
                 var condition = tuple.Item2;
 
-                IDictionary<string, string> batchState;
-                IBatchState parentBatchState;
+                IDictionary<string, string> batch;
+                IBatchState batchState;
 
                 // Each row opens its own connection and reads both the batch hash and the batch
                 // state.
                 using (var connection = arg.Page.Storage.GetReadOnlyConnection())
                 {
-                    batchState = connection.GetAllEntriesFromHash("batch:" + batchId);
-                    parentBatchState = connection.GetBatchState(batchId);
+                    batch = connection.GetAllEntriesFromHash("batch:" + batchId);
+                    batchState = connection.GetBatchState(batchId);
                 }
 
                 widget.AppendLine("<tr>");
 
                 // A missing batch hash is shown as an expired batch, and its state is not used.
-                if (batchState == null)
+                if (batch == null)
                 {
                     widget.AppendLine("<td colspan=\"4\"><em>Batch \"" + arg.Page.Html.HtmlEncode(batchId) + "\" has already expired.</em></td>");
                 }
@@ -339,12 +339,12 @@ namespace Hangfire
                     // "OnlyOnSucceededState".
                     widget.AppendLine($"<td class=\"min-width\"><code>{condition:G}</code></td>");
 
-                    var labelCssClass = BatchStateRenderers.GetStateLabelCssClass(arg.Page.Html, parentBatchState.Name);
-                    widget.AppendLine("<td class=\"min-width\"><span class=\"label label-default " + labelCssClass + "\">" + arg.Page.Html.HtmlEncode(parentBatchState.Name) + "</span></td>");
+                    var labelCssClass = BatchStateRenderers.GetStateLabelCssClass(arg.Page.Html, batchState.Name);
+                    widget.AppendLine("<td class=\"min-width\"><span class=\"label label-default " + labelCssClass + "\">" + arg.Page.Html.HtmlEncode(batchState.Name) + "</span></td>");
 
                     widget.Append("<td>");
 
-                    if (batchState.TryGetValue("Description", out var description) && !string.IsNullOrWhiteSpace(description))
+                    if (batch.TryGetValue("Description", out var description) && !string.IsNullOrWhiteSpace(description))
                     {
                         widget.Append(arg.Page.Html.HtmlEncode(description));
                     }
@@ -442,9 +442,9 @@ namespace Hangfire
 
                 using (var connection = page.Storage.GetReadOnlyConnection())
                 {
-                    if (connection is JobStorageConnection connection2)
+                    if (connection is JobStorageConnection jobStorageConnection)
                     {
-                        count = connection2.GetSetCount("awaiting-batch");
+                        count = jobStorageConnection.GetSetCount("awaiting-batch");
                     }
                 }
 

@@ -71,7 +71,7 @@ namespace Hangfire
                 // The id is generated before the action runs so collected jobs and child batches
                 // can refer to it.
                 var batchId = Guid.NewGuid().ToString();
-                var createdAtPair = new Dictionary<string, string>
+                var batch = new Dictionary<string, string>
                 {
                     {"CreatedAt", JobHelper.SerializeDateTime(DateTime.UtcNow)}
                 };
@@ -79,11 +79,11 @@ namespace Hangfire
                 // Whitespace-only descriptions are not stored at all.
                 if (!String.IsNullOrWhiteSpace(description))
                 {
-                    createdAtPair.Add("Description", description);
+                    batch.Add("Description", description);
                 }
 
                 var client = new BatchAction(
-                    batchId, createdAtPair, state, _storage, _jobFactory);
+                    batchId, batch, state, _storage, _jobFactory);
                 createAction.Invoke(client);
 
                 var jobs = client.BatchedJobs.ToList();
@@ -107,7 +107,7 @@ namespace Hangfire
                                 connection.AsJobStorageConnection(), 
                                 transaction.AsJobStorageTransaction(), 
                                 batchId, 
-                                createdAtPair, 
+                                batch, 
                                 jobs, 
                                 batches, 
                                 state, 

@@ -32,12 +32,12 @@ namespace Hangfire.Batches
                 // batch:batch-id:continunations:finished:jobs contain (old) continuations which does 
                 // not depend anything on the state
 
-                var current = context.Connection.AsJobStorageConnection().GetAllEntriesFromHash(
+                var finishedContinuations = context.Connection.AsJobStorageConnection().GetAllEntriesFromHash(
                     $"batch:{context.BatchId}:continunations:finished:jobs")
                     ?? Enumerable.Empty<KeyValuePair<string, string>>();
                 // Entries from the three hashes are merged under the job id; a job id in two
                 // hashes makes Add throw and aborts the state application.
-                var combined = current.ToDictionary(
+                var combined = finishedContinuations.ToDictionary(
                     x => x.Key,
                     x => Tuple.Create(x.Value, (BatchContinuationOptions?)BatchContinuationOptions.OnAnyFinishedState));
 

@@ -17,7 +17,7 @@ namespace Hangfire.Batches
     {
         private readonly ILog _logger = LogProvider.GetLogger(typeof(BatchContinuationsForJobSupportAttribute));
 
-        private readonly IBatchStateChanger _process;
+        private readonly IBatchStateChanger _stateChanger;
         private readonly HashSet<string> _knownFinalStates;
 
         /// <summary>
@@ -31,9 +31,9 @@ namespace Hangfire.Batches
 
         public BatchContinuationsForJobSupportAttribute(
             [NotNull] HashSet<string> knownFinalStates,
-            [NotNull] IBatchStateChanger process)
+            [NotNull] IBatchStateChanger stateChanger)
         {
-            _process = process ?? throw new ArgumentNullException(nameof(process));
+            _stateChanger = stateChanger ?? throw new ArgumentNullException(nameof(stateChanger));
             _knownFinalStates = knownFinalStates ?? throw new ArgumentNullException(nameof(knownFinalStates));
         }
 
@@ -91,23 +91,23 @@ namespace Hangfire.Batches
             {
                 using (var writeTransaction = context.Connection.CreateWriteTransaction())
                 {
-                    string addContinuation = null;
-                    string addContinuationHash = null;
+                    string continuationSet = null;
+                    string continuationHash = null;
 
                     // Options 0 (any finished state) and OnlyOnSucceededState each get a plain
                     // set; any other combination is kept in a hash with its numeric flags as the
                     // value, e.g. "3".
                     if (awaitingState.Options == JobContinuationOptions.OnlyOnSucceededState || awaitingState.Options == 0)
                     {
-                        addContinuation = awaitingState.Options == JobContinuationOptions.OnlyOnSucceededState ? $"job:{antecedentId}:continuations:batch:succeeded" : $"job:{antecedentId}:continuations:batch:finished";
+                        continuationSet = awaitingState.Options == JobContinuationOptions.OnlyOnSucceededState ? $"job:{antecedentId}:continuations:batch:succeeded" : $"job:{antecedentId}:continuations:batch:finished";
 
-                        writeTransaction.AddToSet(addContinuation, context.BatchId);
+                        writeTransaction.AddToSet(continuationSet, context.BatchId);
                     }
                     else
                     {
-                        addContinuationHash = $"job:{antecedentId}:continuations:batch";
+                        continuationHash = $"job:{antecedentId}:continuations:batch";
 
-                        writeTransaction.SetRangeInHash(addContinuationHash, new Dictionary<string, string>
+                        writeTransaction.SetRangeInHash(continuationHash, new Dictionary<string, string>
                         {
                             {context.BatchId, awaitingState.Options.ToString("D")}
                         });
@@ -140,14 +140,14 @@ namespace Hangfire.Batches
 
                         // The registration is still committed, but with the batch expiration time,
                         // because it will never be consumed.
-                        if (addContinuation != null)
+                        if (continuationSet != null)
                         {
-                            writeTransaction.AsJobStorageTransaction().ExpireSet(addContinuation, ApplyBatchStateContext.DefaultBatchExpirationTime);
+                            writeTransaction.AsJobStorageTransaction().ExpireSet(continuationSet, ApplyBatchStateContext.DefaultBatchExpirationTime);
                         }
 
-                        if (addContinuationHash != null)
+                        if (continuationHash != null)
                         {
-                            writeTransaction.AsJobStorageTransaction().ExpireHash(addContinuationHash, ApplyBatchStateContext.DefaultBatchExpirationTime);
+                            writeTransaction.AsJobStorageTransaction().ExpireHash(continuationHash, ApplyBatchStateContext.DefaultBatchExpirationTime);
                         }
                     }
 
@@ -181,7 +181,7 @@ namespace Hangfire.Batches
 
                 // Only batches still in BatchAwaitingJobState are moved; a null result means the
                 // batch was missing or no longer waiting, which is logged, not thrown.
-                if (_process.ChangeState(new BatchStateChangeContext(context.Storage, context.Connection.AsJobStorageConnection(), continuation.Item1, continuationState, BatchAwaitingJobState.StateName))
+                if (_stateChanger.ChangeState(new BatchStateChangeContext(context.Storage, context.Connection.AsJobStorageConnection(), continuation.Item1, continuationState, BatchAwaitingJobState.StateName))
                     == null)
                 {
                     _logger.Warn($"Could not start a continuation batch '{continuation.Item1}' for job '{context.BackgroundJob.Id}': it does not exist or about to expire");

@@ -16,16 +16,16 @@ namespace Hangfire.Batches
     {
         private readonly ILog _logger = LogProvider.GetLogger(typeof(BatchContinuationsSupportAttribute));
 
-        private readonly IBatchStateChanger _process;
+        private readonly IBatchStateChanger _stateChanger;
 
         public BatchContinuationsSupportAttribute() :
             this(new BatchStateChanger())
         {
         }
 
-        public BatchContinuationsSupportAttribute([NotNull] IBatchStateChanger process)
+        public BatchContinuationsSupportAttribute([NotNull] IBatchStateChanger stateChanger)
         {
-            _process = process ?? throw new ArgumentNullException(nameof(process));
+            _stateChanger = stateChanger ?? throw new ArgumentNullException(nameof(stateChanger));
         }
 
         public void OnStateElection(ElectBatchStateContext context)
@@ -66,22 +66,22 @@ namespace Hangfire.Batches
             {
                 using (var writeTransaction = context.Connection.CreateWriteTransaction())
                 {
-                    string addContinuation = null;
-                    string addContinuationHash = null;
+                    string continuationSet = null;
+                    string continuationHash = null;
 
                     // Mirrors the job variant: 0 and OnlyOnSucceededState go to sets, other flag
                     // combinations to a hash holding their numeric value.
                     if (awaitingState.Options == 0 || awaitingState.Options == BatchContinuationOptions.OnlyOnSucceededState)
                     {
-                        addContinuation = awaitingState.Options == BatchContinuationOptions.OnlyOnSucceededState ? $"batch:{parentId}:continuations:succeeded" : $"batch:{parentId}:continuations:finished";
+                        continuationSet = awaitingState.Options == BatchContinuationOptions.OnlyOnSucceededState ? $"batch:{parentId}:continuations:succeeded" : $"batch:{parentId}:continuations:finished";
 
-                        writeTransaction.AddToSet(addContinuation, context.BatchId);
+                        writeTransaction.AddToSet(continuationSet, context.BatchId);
                     }
                     else
                     {
-                        addContinuationHash = $"batch:{parentId}:continuations";
+                        continuationHash = $"batch:{parentId}:continuations";
 
-                        writeTransaction.SetRangeInHash(addContinuationHash, new Dictionary<string, string>
+                        writeTransaction.SetRangeInHash(continuationHash, new Dictionary<string, string>
                         {
                             {context.BatchId, awaitingState.Options.ToString("D")}
                         });
@@ -110,14 +110,14 @@ namespace Hangfire.Batches
                             context.CandidateState = new BatchDeletedState { Reason = "Continuation condition was not satisfied" };
                         }
 
-                        if (addContinuation != null)
+                        if (continuationSet != null)
                         {
-                            writeTransaction.AsJobStorageTransaction().ExpireSet(addContinuation, ApplyBatchStateContext.DefaultBatchExpirationTime);
+                            writeTransaction.AsJobStorageTransaction().ExpireSet(continuationSet, ApplyBatchStateContext.DefaultBatchExpirationTime);
                         }
 
-                        if (addContinuationHash != null)
+                        if (continuationHash != null)
                         {
-                            writeTransaction.AsJobStorageTransaction().ExpireHash(addContinuationHash, ApplyBatchStateContext.DefaultBatchExpirationTime);
+                            writeTransaction.AsJobStorageTransaction().ExpireHash(continuationHash, ApplyBatchStateContext.DefaultBatchExpirationTime);
                         }
                     }
 
@@ -176,7 +176,7 @@ namespace Hangfire.Batches
 
                 // The direct cast throws InvalidCastException, not the NotSupportedException from
                 // AsJobStorageConnection, when the connection is not a JobStorageConnection.
-                if (_process.ChangeState(new BatchStateChangeContext(context.Storage, (JobStorageConnection)context.Connection, continuation.Item1, continuationState, BatchAwaitingState.StateName))
+                if (_stateChanger.ChangeState(new BatchStateChangeContext(context.Storage, (JobStorageConnection)context.Connection, continuation.Item1, continuationState, BatchAwaitingState.StateName))
                     == null)
                 {
                     _logger.Warn($"Could not start a continuation batch '{continuation.Item1}' for batch '{context.BatchId}': it does not exist or about to expire");

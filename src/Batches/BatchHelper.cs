@@ -147,14 +147,14 @@ namespace Hangfire.Batches
 
             // The current state is kept in a single "Data" field; a missing hash or field yields
             // null rather than an exception.
-            var marker = connection.GetAllEntriesFromHash($"batch:{batchId}:state");
+            var stateHash = connection.GetAllEntriesFromHash($"batch:{batchId}:state");
 
-            if (marker == null || marker.Count == 0)
+            if (stateHash == null || stateHash.Count == 0)
             {
                 return null;
             }
 
-            if (!marker.TryGetValue("Data", out var serializedState))
+            if (!stateHash.TryGetValue("Data", out var serializedState))
             {
                 return null;
             }

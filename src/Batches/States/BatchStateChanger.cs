@@ -98,13 +98,13 @@ namespace Hangfire.Batches.States
                 {
                     // Caches for batch and job states read or created in this transaction, shared
                     // through CachedStateConnection.
-                    var batches = new System.Collections.Generic.Dictionary<string, Hangfire.States.IState>();
+                    var jobStates = new System.Collections.Generic.Dictionary<string, Hangfire.States.IState>();
                     var batchStates = new System.Collections.Generic.Dictionary<string, IBatchState>();
 
                     var state = _stateMachine.ApplyState(
                         new ApplyBatchStateContext(
                             context,
-                            new CachedStateConnection(context.Connection, batches, batchStates),
+                            new CachedStateConnection(context.Connection, jobStates, batchStates),
                             transaction.AsJobStorageTransaction(),
                             data,
                             currentState));
@@ -141,7 +141,7 @@ namespace Hangfire.Batches.States
 
                 using (var transaction = context.Connection.CreateWriteTransaction().AsJobStorageTransaction())
                 {
-                    var batches = new System.Collections.Generic.Dictionary<string, Hangfire.States.IState>();
+                    var jobStates = new System.Collections.Generic.Dictionary<string, Hangfire.States.IState>();
                     var batchStates = new System.Collections.Generic.Dictionary<string, IBatchState>();
 
                     // Nested batches are created in the same transaction before the parent's state
@@ -158,14 +158,14 @@ namespace Hangfire.Batches.States
                                 batch.BatchedJobs,
                                 batch.BatchedBatches,
                                 batch.InitialState,
-                                batches,
+                                jobStates,
                                 batchStates));
                     }
 
                     _stateMachine.ApplyState(
                         new ApplyBatchStateContext(
                             context.Storage,
-                            new CachedStateConnection(context.Connection, batches, batchStates),
+                            new CachedStateConnection(context.Connection, jobStates, batchStates),
                             transaction.AsJobStorageTransaction(),
                             context.BatchId,
                             data,

@@ -784,65 +784,65 @@ namespace Hangfire.Batches.States
                 {
                     // Without that feature, sets are counted one at a time, stopping at the first
                     // decisive non-zero result to avoid further round trips.
-                    var countsByState = new[] {
+                    var stateKeys = new[] {
                                 BatchHelper.GetPendingJobsSetKey(batchId),
                                 BatchHelper.GetProcessingJobsSetKey(batchId),
                                 BatchHelper.GetPendingBatchesSetKey(batchId),
                                 BatchHelper.GetProcessingBatchesSetKey(batchId)
                             };
 
-                    pendingCount += connection.GetSetCount(countsByState[0]);
+                    pendingCount += connection.GetSetCount(stateKeys[0]);
                     if (pendingCount > 0)
                     {
                         return CreateStartedState();
                     }
 
-                    processingCount += connection.GetSetCount(countsByState[1]);
+                    processingCount += connection.GetSetCount(stateKeys[1]);
                     if (processingCount > 0)
                     {
                         return CreateStartedState();
                     }
 
-                    pendingCount += connection.GetSetCount(countsByState[2]);
+                    pendingCount += connection.GetSetCount(stateKeys[2]);
                     if (pendingCount > 0)
                     {
                         return CreateStartedState();
                     }
 
-                    processingCount += connection.GetSetCount(countsByState[3]);
+                    processingCount += connection.GetSetCount(stateKeys[3]);
                     if (processingCount > 0)
                     {
                         return CreateStartedState();
                     }
 
-                    countsByState = new[] {
+                    stateKeys = new[] {
                                 BatchHelper.GetFinishedJobsSetKey(batchId),
                                 BatchHelper.GetFinishedBatchesSetKey(batchId)
                             };
-                    finishedCount += connection.GetSetCount(countsByState[0]);
+                    finishedCount += connection.GetSetCount(stateKeys[0]);
                     if (finishedCount > 0)
                     {
                         return CreateCompletedState();
                     }
 
-                    finishedCount += connection.GetSetCount(countsByState[1]);
+                    finishedCount += connection.GetSetCount(stateKeys[1]);
                     if (finishedCount > 0)
                     {
                         return CreateCompletedState();
                     }
 
-                    countsByState = new[] {
+                    stateKeys = new[] {
                                 BatchHelper.GetSucceededJobsSetKey(batchId),
                                 BatchHelper.GetSucceededBatchesSetKey(batchId)
                             };
 
-                    succeededCount += connection.GetSetCount(countsByState[0]);
+                    succeededCount += connection.GetSetCount(stateKeys[0]);
                     if (succeededCount > 0)
                     {
                         return CreateSucceededState();
                     }
 
-                    succeededCount += connection.GetSetCount(countsByState[1]);
+                    succeededCount += connection.GetSetCount(stateKeys[1]);
                     if (succeededCount > 0)
                     {
                         return CreateSucceededState();
