@@ -68,9 +68,9 @@ WriteLiteral("\r\n\r\n");
               using (var connection = Storage.GetReadOnlyConnection())
               {
                   continuations.AddRange((connection.GetAllEntriesFromHash("batch:" + BatchId + ":continuations") ?? Enumerable.Empty<KeyValuePair<string, string>>()).Select(x => new Tuple<string, BatchContinuationOptions>(x.Key, (BatchContinuationOptions) Enum.Parse(typeof(BatchContinuationOptions), x.Value))));
-                  var successedContinuations = connection.GetAllItemsFromSet("batch:" + BatchId + ":continuations:succeeded");
+                  var succeededContinuations = connection.GetAllItemsFromSet("batch:" + BatchId + ":continuations:succeeded");
                   var finishedContinuations = connection.GetAllItemsFromSet("batch:" + BatchId + ":continuations:finished");
-                  continuations.AddRange(successedContinuations.Select(x => new Tuple<string, BatchContinuationOptions>(x, BatchContinuationOptions.OnlyOnSucceededState)));
+                  continuations.AddRange(succeededContinuations.Select(x => new Tuple<string, BatchContinuationOptions>(x, BatchContinuationOptions.OnlyOnSucceededState)));
                   continuations.AddRange(finishedContinuations.Select(x => new Tuple<string, BatchContinuationOptions>(x, BatchContinuationOptions.OnAnyFinishedState)));
 
                   awaitingContinuations.AddRange((connection.GetAllEntriesFromHash("batch:" + BatchId + ":continunations:finished:jobs") ?? Enumerable.Empty<KeyValuePair<string, string>>()).Select(x => new Tuple<string, BatchContinuationOptions>(x.Key, BatchContinuationOptions.OnAnyFinishedState)));
@@ -178,7 +178,7 @@ WriteLiteral(">\n");
 
            Dictionary<string, string> continuation;
            IBatchState state;
-           DateTime? continuatedAt = null;
+           DateTime? continuationCreatedAt = null;
 
            using (var connection = Storage.GetReadOnlyConnection())
            {
@@ -187,7 +187,7 @@ WriteLiteral(">\n");
 
                if (continuation != null)
                {
-                   continuatedAt = JobHelper.DeserializeNullableDateTime(continuation.ContainsKey("CreatedAt") ? continuation["CreatedAt"] : null);
+                   continuationCreatedAt = JobHelper.DeserializeNullableDateTime(continuation.ContainsKey("CreatedAt") ? continuation["CreatedAt"] : null);
                }
            }
         
@@ -323,10 +323,10 @@ WriteLiteral(" class=\"align-right\"");
 
 WriteLiteral(">\r\n");
 
-                                if (continuatedAt.HasValue)
+                                if (continuationCreatedAt.HasValue)
                                 {
                                   
-                               Write(Html.RelativeTime(continuatedAt.Value));
+                               Write(Html.RelativeTime(continuationCreatedAt.Value));
 
                                 }
                                 else
@@ -463,7 +463,7 @@ WriteLiteral(">\n");
            var continuationCondition = item.Item2;
 
            JobData jobData;
-           DateTime? continuatedAt = null;
+           DateTime? continuationCreatedAt = null;
 
            using (var connection = Storage.GetReadOnlyConnection())
            {
@@ -471,7 +471,7 @@ WriteLiteral(">\n");
 
                if (jobData != null)
                {
-                   continuatedAt = jobData.CreatedAt;
+                   continuationCreatedAt = jobData.CreatedAt;
                }
            }
         
@@ -574,10 +574,10 @@ WriteLiteral(" class=\"align-right\"");
 
 WriteLiteral(">\r\n");
 
-                            if (continuatedAt.HasValue)
+                            if (continuationCreatedAt.HasValue)
                             {
                               
-                           Write(Html.RelativeTime(continuatedAt.Value));
+                           Write(Html.RelativeTime(continuationCreatedAt.Value));
 
                             }
                             else

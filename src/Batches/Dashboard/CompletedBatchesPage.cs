@@ -42,18 +42,18 @@ namespace Hangfire.Batches.Dashboard
                 {
                     long total, succeeded, finished;
                     Dictionary<string, string> batchData;
-                    DateTime? succeededAt;
+                    DateTime? completedAt;
                     using (var connection = Storage.GetReadOnlyConnection())
                     {
                         var jobStorageConnection = connection as JobStorageConnection;
                         var created = jobStorageConnection.GetSetCount("batch:" + batchId + ":created") + jobStorageConnection.GetSetCount("batch:" + batchId + ":created:batches");
                         var pending = jobStorageConnection.GetSetCount("batch:" + batchId + ":pending") + jobStorageConnection.GetSetCount("batch:" + batchId + ":pending:batches");
-                        var processing = jobStorageConnection.GetSetCount("batch:" + batchId + ":processing") + jobStorageConnection.GetSetCount("batch:" + batchId + ":processing:batches"); ;
+                        var processing = jobStorageConnection.GetSetCount("batch:" + batchId + ":processing") + jobStorageConnection.GetSetCount("batch:" + batchId + ":processing:batches");
                         succeeded = jobStorageConnection.GetSetCount("batch:" + batchId + ":succeeded") + jobStorageConnection.GetSetCount("batch:" + batchId + ":succeeded:batches");
                         finished = jobStorageConnection.GetSetCount("batch:" + batchId + ":finished") + jobStorageConnection.GetSetCount("batch:" + batchId + ":finished:batches");
                         total = created + pending + processing + finished + succeeded;
                         batchData = jobStorageConnection.GetAllEntriesFromHash("batch:" + batchId);
-                        succeededAt = jobStorageConnection.GetBatchState(batchId)?.CreatedAt;
+                        completedAt = jobStorageConnection.GetBatchState(batchId)?.CreatedAt;
                     }
                     WriteLiteral("                    <tr>\r\n");
                     if (batchData == null)
@@ -103,9 +103,9 @@ namespace Hangfire.Batches.Dashboard
                         Write(finishedPercentageRounded);
                         WriteLiteral("% Finished</span>\r\n                                    </div>\r\n                                </div>\r\n                            </td>\r\n");
                         WriteLiteral("                            <td class=\"min-width align-right\">\r\n");
-                        if (succeededAt.HasValue)
+                        if (completedAt.HasValue)
                         {
-                            Write(Html.RelativeTime(succeededAt.Value));
+                            Write(Html.RelativeTime(completedAt.Value));
                         }
                         WriteLiteral("                            </td>\r\n");
                     }

@@ -28,15 +28,15 @@ namespace Hangfire.Batches.Dashboard
             Dictionary<string, string> batchData;
             using (var connection = Storage.GetReadOnlyConnection())
             {
-                var connection2 = connection as JobStorageConnection;
-                totalCount = Math.Max(connection2.GetSetCount("batch:" + BatchId + ":processing"),
-                                      connection2.GetSetCount("batch:" + BatchId + ":processing:batches"));
+                var jobStorageConnection = connection as JobStorageConnection;
+                totalCount = Math.Max(jobStorageConnection.GetSetCount("batch:" + BatchId + ":processing"),
+                                      jobStorageConnection.GetSetCount("batch:" + BatchId + ":processing:batches"));
                 pager = new Pager(fromValue, perPageValue, totalCount);
-                jobIds = connection2.GetRangeFromSet("batch:" + BatchId + ":processing", pager.FromRecord,
+                jobIds = jobStorageConnection.GetRangeFromSet("batch:" + BatchId + ":processing", pager.FromRecord,
                                                      pager.FromRecord + pager.RecordsPerPage - 1);
-                batchIds = connection2.GetRangeFromSet("batch:" + BatchId + ":processing:batches", pager.FromRecord,
+                batchIds = jobStorageConnection.GetRangeFromSet("batch:" + BatchId + ":processing:batches", pager.FromRecord,
                                                        pager.FromRecord + pager.RecordsPerPage - 1);
-                batchData = connection2.GetAllEntriesFromHash("batch:" + BatchId);
+                batchData = jobStorageConnection.GetAllEntriesFromHash("batch:" + BatchId);
             }
             Layout = new Hangfire.Dashboard.Pages.LayoutPage(Html.BatchTitle(batchData));
             WriteLiteral("\r\n<div class=\"row\">\r\n    <div class=\"col-md-3\">\r\n        ");

@@ -22,8 +22,8 @@ Layout = new LayoutPage("Started Batches");
 
 #line 19 "..\..\Dashboard\StartedBatches.cshtml"
   
-    int requestedPage;
-    int.TryParse(Query("from"), out requestedPage);
+    int fromValue;
+    int.TryParse(Query("from"), out fromValue);
     int pageSize;
     int.TryParse(Query("count"), out pageSize);
 
@@ -32,15 +32,15 @@ Layout = new LayoutPage("Started Batches");
 
     using (var connection = Storage.GetReadOnlyConnection())
     {
-        var jobStorage = connection as JobStorageConnection;
+        var jobStorageConnection = connection as JobStorageConnection;
 
-        if (jobStorage == null)
+        if (jobStorageConnection == null)
         {
             throw new NotSupportedException("Batches are not supported for your current job storage implementation.");
         }
 
-        pager = new Pager(requestedPage, pageSize, jobStorage.GetSetCount("batches:started"));
-        batchIds = jobStorage.GetRangeFromSet("batches:started", pager.FromRecord, pager.FromRecord + pager.RecordsPerPage - 1);
+        pager = new Pager(fromValue, pageSize, jobStorageConnection.GetSetCount("batches:started"));
+        batchIds = jobStorageConnection.GetRangeFromSet("batches:started", pager.FromRecord, pager.FromRecord + pager.RecordsPerPage - 1);
     }
 
 
@@ -78,28 +78,28 @@ WriteLiteral("            <table class=\"table table-hover\">\n                <
                      foreach (var batchId in batchIds)
                     {
                         long pendingCount, processingCount, succeededCount, finishedCount, totalCount;
-                        Dictionary<string, string> storedData;
+                        Dictionary<string, string> batchData;
                         using (var connection = Storage.GetReadOnlyConnection())
                         {
-                            var jobStorage = connection as JobStorageConnection;
-                            long createdBatches = jobStorage.GetSetCount("batch:" + batchId + ":created") +
-                                                  jobStorage.GetSetCount("batch:" + batchId + ":created:batches");
+                            var jobStorageConnection = connection as JobStorageConnection;
+                            long createdCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":created") +
+                                                  jobStorageConnection.GetSetCount("batch:" + batchId + ":created:batches");
 
-                            pendingCount = jobStorage.GetSetCount("batch:" + batchId + ":pending") +
-                                           jobStorage.GetSetCount("batch:" + batchId + ":pending:batches");
+                            pendingCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":pending") +
+                                           jobStorageConnection.GetSetCount("batch:" + batchId + ":pending:batches");
 
-                            processingCount = jobStorage.GetSetCount("batch:" + batchId + ":processing") +
-                                              jobStorage.GetSetCount("batch:" + batchId + ":processing:batches");
+                            processingCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":processing") +
+                                              jobStorageConnection.GetSetCount("batch:" + batchId + ":processing:batches");
 
-                            succeededCount = jobStorage.GetSetCount("batch:" + batchId + ":succeeded") +
-                                             jobStorage.GetSetCount("batch:" + batchId + ":succeeded:batches");
+                            succeededCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":succeeded") +
+                                             jobStorageConnection.GetSetCount("batch:" + batchId + ":succeeded:batches");
 
-                            finishedCount = jobStorage.GetSetCount("batch:" + batchId + ":finished") +
-                                             jobStorage.GetSetCount("batch:" + batchId + ":finished:batches");
+                            finishedCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":finished") +
+                                             jobStorageConnection.GetSetCount("batch:" + batchId + ":finished:batches");
 
-                            totalCount = createdBatches + pendingCount + processingCount + succeededCount + finishedCount;
+                            totalCount = createdCount + pendingCount + processingCount + succeededCount + finishedCount;
 
-                            storedData = jobStorage.GetAllEntriesFromHash("batch:" + batchId);
+                            batchData = jobStorageConnection.GetAllEntriesFromHash("batch:" + batchId);
                         }
 
 WriteLiteral("                    <tr>\r\n");
@@ -107,7 +107,7 @@ WriteLiteral("                    <tr>\r\n");
 
 
 #line 90 "..\..\Dashboard\StartedBatches.cshtml"
-                         if (storedData == null)
+                         if (batchData == null)
                         {
 
 WriteLiteral("                            <td colspan=\"5\"><em>Batch \'");
@@ -154,7 +154,7 @@ WriteLiteral("                            <td>\r\n");
 
 
 #line 98 "..\..\Dashboard\StartedBatches.cshtml"
-                                 if (storedData.ContainsKey("Description") && !String.IsNullOrWhiteSpace(storedData["Description"]))
+                                 if (batchData.ContainsKey("Description") && !String.IsNullOrWhiteSpace(batchData["Description"]))
                                 {
 
 WriteLiteral("                                    ");
@@ -162,7 +162,7 @@ WriteLiteral("                                    ");
 
 
 #line 100 "..\..\Dashboard\StartedBatches.cshtml"
-                               Write(storedData["Description"]);
+                               Write(batchData["Description"]);
 
 #line default
 #line hidden
@@ -317,8 +317,8 @@ WriteLiteral("                            <td class=\"min-width align-right\">\r
 #line 125 "..\..\Dashboard\StartedBatches.cshtml"
                                  
                                 DateTime? createdAt = JobHelper.DeserializeNullableDateTime(
-                                    storedData != null && storedData.ContainsKey("CreatedAt")
-                                        ? storedData["CreatedAt"]
+                                    batchData != null && batchData.ContainsKey("CreatedAt")
+                                        ? batchData["CreatedAt"]
                                         : null);
 
 

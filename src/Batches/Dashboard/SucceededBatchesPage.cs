@@ -21,8 +21,8 @@ Layout = new LayoutPage("Succeeded Batches");
 
 #line 19 "..\..\Dashboard\SucceededBatches.cshtml"
   
-    int requestedPage;
-    int.TryParse(Query("from"), out requestedPage);
+    int fromValue;
+    int.TryParse(Query("from"), out fromValue);
     int pageSize;
     int.TryParse(Query("count"), out pageSize);
 
@@ -31,15 +31,15 @@ Layout = new LayoutPage("Succeeded Batches");
 
     using (var connection = Storage.GetReadOnlyConnection())
     {
-        var jobStorage = connection as JobStorageConnection;
+        var jobStorageConnection = connection as JobStorageConnection;
 
-        if (jobStorage == null)
+        if (jobStorageConnection == null)
         {
             throw new NotSupportedException("Batches are not supported for your current job storage implementation.");
         }
 
-        pager = new Pager(requestedPage, pageSize, jobStorage.GetListCount("batches:succeeded"));
-        batchIds = jobStorage.GetRangeFromList("batches:succeeded", pager.FromRecord, pager.FromRecord + pager.RecordsPerPage - 1);
+        pager = new Pager(fromValue, pageSize, jobStorageConnection.GetListCount("batches:succeeded"));
+        batchIds = jobStorageConnection.GetRangeFromList("batches:succeeded", pager.FromRecord, pager.FromRecord + pager.RecordsPerPage - 1);
     }
 
 
@@ -76,28 +76,28 @@ WriteLiteral("            <table class=\"table table-hover\">\n                <
                      foreach (var batchId in batchIds)
                     {
                         long totalCount, succeededCount;
-                        Dictionary<string, string> storedData;
+                        Dictionary<string, string> batchData;
                         using (var connection = Storage.GetReadOnlyConnection())
                         {
-                            var jobStorage = connection as JobStorageConnection;
-                            long createdBatches = jobStorage.GetSetCount("batch:" + batchId + ":created") +
-                                                  jobStorage.GetSetCount("batch:" + batchId + ":created:batches");
+                            var jobStorageConnection = connection as JobStorageConnection;
+                            long createdCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":created") +
+                                                  jobStorageConnection.GetSetCount("batch:" + batchId + ":created:batches");
 
-                            long pendingCount = jobStorage.GetSetCount("batch:" + batchId + ":pending") +
-                                           jobStorage.GetSetCount("batch:" + batchId + ":pending:batches");
+                            long pendingCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":pending") +
+                                           jobStorageConnection.GetSetCount("batch:" + batchId + ":pending:batches");
 
-                            long processingCount = jobStorage.GetSetCount("batch:" + batchId + ":processing") +
-                                              jobStorage.GetSetCount("batch:" + batchId + ":processing:batches");
+                            long processingCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":processing") +
+                                              jobStorageConnection.GetSetCount("batch:" + batchId + ":processing:batches");
 
-                            succeededCount = jobStorage.GetSetCount("batch:" + batchId + ":succeeded") +
-                                             jobStorage.GetSetCount("batch:" + batchId + ":succeeded:batches");
+                            succeededCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":succeeded") +
+                                             jobStorageConnection.GetSetCount("batch:" + batchId + ":succeeded:batches");
 
-                            long finishedCount = jobStorage.GetSetCount("batch:" + batchId + ":finished") +
-                                             jobStorage.GetSetCount("batch:" + batchId + ":finished:batches");
+                            long finishedCount = jobStorageConnection.GetSetCount("batch:" + batchId + ":finished") +
+                                             jobStorageConnection.GetSetCount("batch:" + batchId + ":finished:batches");
 
-                            totalCount = createdBatches + pendingCount + processingCount + finishedCount + succeededCount;
+                            totalCount = createdCount + pendingCount + processingCount + finishedCount + succeededCount;
 
-                            storedData = jobStorage.GetAllEntriesFromHash("batch:" + batchId);
+                            batchData = jobStorageConnection.GetAllEntriesFromHash("batch:" + batchId);
                         }
 
 WriteLiteral("                    <tr>\r\n");
@@ -105,7 +105,7 @@ WriteLiteral("                    <tr>\r\n");
 
 
 #line 91 "..\..\Dashboard\SucceededBatches.cshtml"
-                         if (storedData == null)
+                         if (batchData == null)
                         {
 
 WriteLiteral("                            <td colspan=\"4\"><em>Batch \'");
@@ -152,7 +152,7 @@ WriteLiteral("                            <td>\r\n");
 
 
 #line 99 "..\..\Dashboard\SucceededBatches.cshtml"
-                                 if (storedData.ContainsKey("Description") && !String.IsNullOrWhiteSpace(storedData["Description"]))
+                                 if (batchData.ContainsKey("Description") && !String.IsNullOrWhiteSpace(batchData["Description"]))
                                 {
 
 WriteLiteral("                                    ");
@@ -160,7 +160,7 @@ WriteLiteral("                                    ");
 
 
 #line 101 "..\..\Dashboard\SucceededBatches.cshtml"
-                               Write(storedData["Description"]);
+                               Write(batchData["Description"]);
 
 #line default
 #line hidden
@@ -224,8 +224,8 @@ WriteLiteral("                            <td class=\"min-width align-right\">\r
 #line 118 "..\..\Dashboard\SucceededBatches.cshtml"
                                  
                                 DateTime? createdAt = JobHelper.DeserializeNullableDateTime(
-                                    storedData != null && storedData.ContainsKey("CreatedAt")
-                                        ? storedData["CreatedAt"]
+                                    batchData != null && batchData.ContainsKey("CreatedAt")
+                                        ? batchData["CreatedAt"]
                                         : null);
 
 

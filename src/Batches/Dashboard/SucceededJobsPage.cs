@@ -33,26 +33,26 @@ WriteLiteral("\r\n");
 
 #line 14 "..\..\Dashboard\SucceededJobs.cshtml"
  
-    int requestedPage;
-    int.TryParse(Query("from"), out requestedPage);
+    int fromValue;
+    int.TryParse(Query("from"), out fromValue);
     int pageSize;
     int.TryParse(Query("count"), out pageSize);
 
-    var createdJobIds = new List<string>();
-    var createdBatchIds = new List<string>();
+    var jobIds = new List<string>();
+    var batchIds = new List<string>();
     Pager pager = null;
     long total = 0;
-    Dictionary<string, string> storedData;
+    Dictionary<string, string> batchData;
 
     using (var connection = Storage.GetReadOnlyConnection())
     {
-        var jobStorage = connection as JobStorageConnection;
-        total = Math.Max(jobStorage.GetSetCount("batch:" + BatchId + ":succeeded"),
-                         jobStorage.GetSetCount("batch:" + BatchId + ":succeeded:batches"));
-        pager = new Pager(requestedPage, pageSize, total);
-        createdJobIds = jobStorage.GetRangeFromSet("batch:" + BatchId + ":succeeded", pager.FromRecord, pager.FromRecord + pager.RecordsPerPage - 1);
-        createdBatchIds = jobStorage.GetRangeFromSet("batch:" + BatchId + ":succeeded:batches", pager.FromRecord, pager.FromRecord + pager.RecordsPerPage - 1);
-        storedData = jobStorage.GetAllEntriesFromHash("batch:" + BatchId);
+        var jobStorageConnection = connection as JobStorageConnection;
+        total = Math.Max(jobStorageConnection.GetSetCount("batch:" + BatchId + ":succeeded"),
+                         jobStorageConnection.GetSetCount("batch:" + BatchId + ":succeeded:batches"));
+        pager = new Pager(fromValue, pageSize, total);
+        jobIds = jobStorageConnection.GetRangeFromSet("batch:" + BatchId + ":succeeded", pager.FromRecord, pager.FromRecord + pager.RecordsPerPage - 1);
+        batchIds = jobStorageConnection.GetRangeFromSet("batch:" + BatchId + ":succeeded:batches", pager.FromRecord, pager.FromRecord + pager.RecordsPerPage - 1);
+        batchData = jobStorageConnection.GetAllEntriesFromHash("batch:" + BatchId);
     }
 
 #line default
@@ -61,7 +61,7 @@ WriteLiteral("\r\n");
 
 #line 36 "..\..\Dashboard\SucceededJobs.cshtml"
   
-    Layout = new LayoutPage(Html.BatchTitle(storedData));
+    Layout = new LayoutPage(Html.BatchTitle(batchData));
 
 #line default
 #line hidden
@@ -97,7 +97,7 @@ WriteLiteral("            <div class=\"alert alert-warning\">\r\n               
 #line hidden
 
 #line 54 "..\..\Dashboard\SucceededJobs.cshtml"
-       Write(Html.BatchJobList(pager, createdJobIds, createdBatchIds));
+       Write(Html.BatchJobList(pager, jobIds, batchIds));
 
 #line default
 #line hidden

@@ -37,56 +37,56 @@ WriteLiteral("\r\n");
 
 #line 12 "..\..\Dashboard\_BatchHeader.cshtml"
   
-    long createdBatches, pendingBatches, 
-         processingBatches, succeededBatches,
-         finishedBatches,
+    long createdCount, pendingCount, 
+         processingCount, succeededCount,
+         finishedCount,
          totalCount;
-    Dictionary<string, string> storedData;
+    Dictionary<string, string> batchData;
     TimeSpan ttl;
-    IBatchState parent = null;
+    IBatchState parentState = null;
 
     using (var connection = Storage.GetReadOnlyConnection())
     {
-        var jobStorage = connection as JobStorageConnection;
-        createdBatches = jobStorage.GetSetCount("batch:" + BatchId + ":created") +
-                         jobStorage.GetSetCount("batch:" + BatchId + ":created:batches");
+        var jobStorageConnection = connection as JobStorageConnection;
+        createdCount = jobStorageConnection.GetSetCount("batch:" + BatchId + ":created") +
+                         jobStorageConnection.GetSetCount("batch:" + BatchId + ":created:batches");
 
-        pendingBatches = jobStorage.GetSetCount("batch:" + BatchId + ":pending") +
-                         jobStorage.GetSetCount("batch:" + BatchId + ":pending:batches");
+        pendingCount = jobStorageConnection.GetSetCount("batch:" + BatchId + ":pending") +
+                         jobStorageConnection.GetSetCount("batch:" + BatchId + ":pending:batches");
 
-        processingBatches = jobStorage.GetSetCount("batch:" + BatchId + ":processing") +
-                            jobStorage.GetSetCount("batch:" + BatchId + ":processing:batches");
+        processingCount = jobStorageConnection.GetSetCount("batch:" + BatchId + ":processing") +
+                            jobStorageConnection.GetSetCount("batch:" + BatchId + ":processing:batches");
 
-        succeededBatches = jobStorage.GetSetCount("batch:" + BatchId + ":succeeded") +
-                           jobStorage.GetSetCount("batch:" + BatchId + ":succeeded:batches");
+        succeededCount = jobStorageConnection.GetSetCount("batch:" + BatchId + ":succeeded") +
+                           jobStorageConnection.GetSetCount("batch:" + BatchId + ":succeeded:batches");
 
-        finishedBatches = jobStorage.GetSetCount("batch:" + BatchId + ":finished") +
-                           jobStorage.GetSetCount("batch:" + BatchId + ":finished:batches");
+        finishedCount = jobStorageConnection.GetSetCount("batch:" + BatchId + ":finished") +
+                           jobStorageConnection.GetSetCount("batch:" + BatchId + ":finished:batches");
 
-        totalCount = createdBatches + pendingBatches +
-                     processingBatches + succeededBatches + finishedBatches;
-        storedData = jobStorage.GetAllEntriesFromHash("batch:" + BatchId);
-        ttl = jobStorage.GetHashTtl("batch:" + BatchId);
-        if (storedData != null && storedData.ContainsKey("ParentId"))
+        totalCount = createdCount + pendingCount +
+                     processingCount + succeededCount + finishedCount;
+        batchData = jobStorageConnection.GetAllEntriesFromHash("batch:" + BatchId);
+        ttl = jobStorageConnection.GetHashTtl("batch:" + BatchId);
+        if (batchData != null && batchData.ContainsKey("ParentId"))
         {
-            parent = jobStorage.GetBatchState(storedData["ParentId"]);
+            parentState = jobStorageConnection.GetBatchState(batchData["ParentId"]);
         }
     }
 
     DateTime? createdAt = JobHelper.DeserializeNullableDateTime(
-        storedData != null && storedData.ContainsKey("CreatedAt")
-            ? storedData["CreatedAt"]
+        batchData != null && batchData.ContainsKey("CreatedAt")
+            ? batchData["CreatedAt"]
             : null);
 
 #line default
 #line hidden
 WriteLiteral("\r\n<h1 class=\"page-header\">");
 
-Write(Html.BatchTitle(storedData));
+Write(Html.BatchTitle(batchData));
 
 WriteLiteral(" <small>");
 
-Write(Html.BatchSubtitle(storedData));
+Write(Html.BatchSubtitle(batchData));
 
 WriteLiteral("</small></h1>\r\n\r\n");
 
@@ -143,9 +143,9 @@ WriteLiteral("</td>\r\n    </tr>\r\n");
 
 
 #line 81 "..\..\Dashboard\_BatchHeader.cshtml"
-    if (storedData != null)
+    if (batchData != null)
     {
-        if (storedData.ContainsKey("Description") && !String.IsNullOrWhiteSpace(storedData["Description"]))
+        if (batchData.ContainsKey("Description") && !String.IsNullOrWhiteSpace(batchData["Description"]))
         {
 
 #line default
@@ -156,7 +156,7 @@ WriteLiteral("            <tr>\r\n                <th>Description</th>\r\n      
 
 
 #line 87 "..\..\Dashboard\_BatchHeader.cshtml"
-                Write(storedData["Description"]);
+                Write(batchData["Description"]);
 
 #line default
 #line hidden
@@ -167,7 +167,7 @@ WriteLiteral("\r\n                </td>\r\n            </tr>\r\n");
 #line 90 "..\..\Dashboard\_BatchHeader.cshtml"
         }
 
-        if (storedData.ContainsKey("ParentId"))
+        if (batchData.ContainsKey("ParentId"))
         {
 
 #line default
@@ -177,14 +177,14 @@ WriteLiteral("            <tr>\r\n                <th>Parent</th>\r\n           
 
 
 #line 95 "..\..\Dashboard\_BatchHeader.cshtml"
-                     if (parent != null)
+                     if (parentState != null)
                     {
 
 #line default
 #line hidden
 
 #line 97 "..\..\Dashboard\_BatchHeader.cshtml"
-                   Write(Html.BatchStateLabel(parent.Name, false));
+                   Write(Html.BatchStateLabel(parentState.Name, false));
 
 #line default
 #line hidden
@@ -199,7 +199,7 @@ WriteLiteral("                    &nbsp;\r\n                    ");
 
 
 #line 100 "..\..\Dashboard\_BatchHeader.cshtml"
-               Write(Html.BatchIdLink(storedData["ParentId"], false));
+               Write(Html.BatchIdLink(batchData["ParentId"], false));
 
 #line default
 #line hidden
@@ -218,7 +218,7 @@ WriteLiteral("        <tr>\r\n            <th>Progress</th>\r\n            <td>\
 
 
 #line 107 "..\..\Dashboard\_BatchHeader.cshtml"
-                                  Write(pendingBatches > 0 || processingBatches > 0 ? "progress-striped active" : null);
+                                  Write(pendingCount > 0 || processingCount > 0 ? "progress-striped active" : null);
 
 #line default
 #line hidden
@@ -228,9 +228,9 @@ WriteLiteral("\">\r\n");
 
 #line 108 "..\..\Dashboard\_BatchHeader.cshtml"
                            
-                                var succeeded = ((double)succeededBatches / totalCount * 100).ToString(CultureInfo.InvariantCulture);
-                                var finished = ((double)finishedBatches / totalCount * 100).ToString(CultureInfo.InvariantCulture);
-                                var processing = ((double)processingBatches / totalCount * 100).ToString(CultureInfo.InvariantCulture);
+                                var succeeded = ((double)succeededCount / totalCount * 100).ToString(CultureInfo.InvariantCulture);
+                                var finished = ((double)finishedCount / totalCount * 100).ToString(CultureInfo.InvariantCulture);
+                                var processing = ((double)processingCount / totalCount * 100).ToString(CultureInfo.InvariantCulture);
                             
 
 WriteLiteral("                    <div title=\"");
@@ -238,7 +238,7 @@ WriteLiteral("                    <div title=\"");
 
 
 #line 112 "..\..\Dashboard\_BatchHeader.cshtml"
-                           Write(succeededBatches);
+                           Write(succeededCount);
 
 #line default
 #line hidden
@@ -268,7 +268,7 @@ WriteLiteral("% Succeeded</span>\r\n                    </div>\r\n              
 
 
 #line 115 "..\..\Dashboard\_BatchHeader.cshtml"
-                   Write(finishedBatches);
+                   Write(finishedCount);
 
 #line default
 #line hidden
@@ -298,7 +298,7 @@ WriteLiteral("% Finished</span>\r\n                    </div>\r\n               
 
 
 #line 118 "..\..\Dashboard\_BatchHeader.cshtml"
-                   Write(processingBatches);
+                   Write(processingCount);
 
 #line default
 #line hidden
@@ -395,7 +395,7 @@ WriteLiteral("\">\r\n            Created <span class=\"metric metric-default");
 
 
 #line 142 "..\..\Dashboard\_BatchHeader.cshtml"
-                                          Write(createdBatches > 0 ? " highlighted" : null);
+                                          Write(createdCount > 0 ? " highlighted" : null);
 
 #line default
 #line hidden
@@ -404,7 +404,7 @@ WriteLiteral("\">");
 
 
 #line 142 "..\..\Dashboard\_BatchHeader.cshtml"
-                                                                                         Write(createdBatches);
+                                                                                         Write(createdCount);
 
 #line default
 #line hidden
@@ -431,7 +431,7 @@ WriteLiteral("\">\r\n            Pending <span class=\"metric ");
 
 
 #line 147 "..\..\Dashboard\_BatchHeader.cshtml"
-                                     Write(pendingBatches > 0 ? "metric-info" + (processingBatches == 0 ? " highlighted" : null) : "metric-default");
+                                     Write(pendingCount > 0 ? "metric-info" + (processingCount == 0 ? " highlighted" : null) : "metric-default");
 
 #line default
 #line hidden
@@ -440,7 +440,7 @@ WriteLiteral("\">");
 
 
 #line 147 "..\..\Dashboard\_BatchHeader.cshtml"
-                                                                                                                                                                                                                                                       Write(pendingBatches);
+                                                                                                                                                                                                                                                       Write(pendingCount);
 
 #line default
 #line hidden
@@ -467,7 +467,7 @@ WriteLiteral("\">\r\n            Processing <span class=\"metric ");
 
 
 #line 152 "..\..\Dashboard\_BatchHeader.cshtml"
-                                        Write(processingBatches > 0 ? "metric-warning highlighted" : "metric-default");
+                                        Write(processingCount > 0 ? "metric-warning highlighted" : "metric-default");
 
 #line default
 #line hidden
@@ -476,7 +476,7 @@ WriteLiteral("\">");
 
 
 #line 152 "..\..\Dashboard\_BatchHeader.cshtml"
-                                                                                                                                                                                                                                               Write(processingBatches);
+                                                                                                                                                                                                                                               Write(processingCount);
 
 #line default
 #line hidden
@@ -503,7 +503,7 @@ WriteLiteral("\">\r\n            Succeeded <span class=\"metric ");
 
 
 #line 157 "..\..\Dashboard\_BatchHeader.cshtml"
-                                       Write(succeededBatches > 0 && finishedBatches == 0 ? "metric-success" : "metric-default");
+                                       Write(succeededCount > 0 && finishedCount == 0 ? "metric-success" : "metric-default");
 
 #line default
 #line hidden
@@ -512,7 +512,7 @@ WriteLiteral("\">");
 
 
 #line 157 "..\..\Dashboard\_BatchHeader.cshtml"
-                                                                                                                                                                                                                                        Write(succeededBatches);
+                                                                                                                                                                                                                                        Write(succeededCount);
 
 #line default
 #line hidden
@@ -539,7 +539,7 @@ WriteLiteral("\">\r\n            Finished <span class=\"metric metric-default\">
 
 
 #line 162 "..\..\Dashboard\_BatchHeader.cshtml"
-                                                Write(finishedBatches);
+                                                Write(finishedCount);
 
 #line default
 #line hidden
