@@ -89,9 +89,7 @@ namespace Hangfire
             [NotNull] string antecedentId,
             [NotNull, InstantHandle] Action<IBatchAction> createAction)
         {
-            // The string cast picks the description overload, since a bare null would be ambiguous
-            // with the options overload.
-            return ContinueJobWith(antecedentId, createAction, (string)null);
+            return ContinueJobWith(antecedentId, createAction, null);
         }
 
         public static string ContinueJobWith(
@@ -107,9 +105,7 @@ namespace Hangfire
             [NotNull, InstantHandle] Action<IBatchAction> createAction,
             JobContinuationOptions options)
         {
-            // Cast selects the overload taking options then description; the default description
-            // is null.
-            return ContinueJobWith(antecedentId, createAction, options, (string) null);
+            return ContinueJobWith(antecedentId, createAction, options, null);
         }
 
         public static string ContinueJobWith(

@@ -57,7 +57,7 @@ namespace Hangfire
             [NotNull] string jobId,
             [NotNull, InstantHandle] Action<IBatchAction> createAction)
         {
-            return ContinueJobWith(client, jobId, createAction, (string)null);
+            return ContinueJobWith(client, jobId, createAction, null);
         }
 
         public static string ContinueJobWith(
@@ -75,7 +75,7 @@ namespace Hangfire
             [NotNull, InstantHandle] Action<IBatchAction> createAction,
             JobContinuationOptions options)
         {
-            return ContinueJobWith(client, jobId, createAction, options, (string) null);
+            return ContinueJobWith(client, jobId, createAction, options, null);
         }
 
         /// <summary>

@@ -131,7 +131,7 @@ namespace Hangfire.Batches
                     {
                         if (ShouldStartContinuation(antecedentState.Name, awaitingState.Options))
                         {
-                            context.CandidateState = new BatchStartedState { Reason = $"Antecedent job was already finished" };
+                            context.CandidateState = new BatchStartedState { Reason = "Antecedent job was already finished" };
                         }
                         else
                         {

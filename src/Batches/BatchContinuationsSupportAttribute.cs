@@ -103,7 +103,7 @@ namespace Hangfire.Batches
                     {
                         if (ShouldStartContinuation(antecedentBatchState, awaitingState.Options))
                         {
-                            context.CandidateState = new BatchStartedState { Reason = $"Antecedent batch was already finished" };
+                            context.CandidateState = new BatchStartedState { Reason = "Antecedent batch was already finished" };
                         }
                         else
                         {
@@ -174,9 +174,7 @@ namespace Hangfire.Batches
             {
                 IBatchState continuationState = ShouldStartContinuation(context.NewState, continuation.Item2) ? new BatchStartedState { Reason = "Antecedent batch has finished" } : (IBatchState)new BatchDeletedState { Reason = "Continuation condition was not satisfied" };
 
-                // The direct cast throws InvalidCastException, not the NotSupportedException from
-                // AsJobStorageConnection, when the connection is not a JobStorageConnection.
-                if (_stateChanger.ChangeState(new BatchStateChangeContext(context.Storage, (JobStorageConnection)context.Connection, continuation.Item1, continuationState, BatchAwaitingState.StateName))
+                if (_stateChanger.ChangeState(new BatchStateChangeContext(context.Storage, context.Connection, continuation.Item1, continuationState, BatchAwaitingState.StateName))
                     == null)
                 {
                     _logger.Warn($"Could not start a continuation batch '{continuation.Item1}' for batch '{context.BatchId}': it does not exist or about to expire");

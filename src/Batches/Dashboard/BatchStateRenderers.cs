@@ -70,14 +70,14 @@ namespace Hangfire.Batches.Dashboard
 				hints.Add(
 					"Antecedent&nbsp;Batch",
 					"<a href=\""
-						+ @html.HtmlEncode(
-							UrlHelperExtensions.BatchDetails(page.Url, awaitingState.ParentBatchId))
+						+ html.HtmlEncode(
+							page.Url.BatchDetails(awaitingState.ParentBatchId))
 						+ "\">"
-						+ @html.HtmlEncode(awaitingState.ParentBatchId)
+						+ html.HtmlEncode(awaitingState.ParentBatchId)
 						+ "</a>");
 				hints.Add(
 					"Options",
-					"<code>" + @html.HtmlEncode(awaitingState.Options.ToString("G")) + "</code>");
+					"<code>" + html.HtmlEncode(awaitingState.Options.ToString("G")) + "</code>");
 			}
 
 			var awaitingJobState = state as BatchAwaitingJobState;
@@ -91,7 +91,7 @@ namespace Hangfire.Batches.Dashboard
 					page.Html.JobIdLink(awaitingJobState.AntecedentId).ToString());
 				hints.Add(
 					"Options",
-					"<code>" + @html.HtmlEncode(awaitingJobState.Options.ToString("G")) + "</code>");
+					"<code>" + html.HtmlEncode(awaitingJobState.Options.ToString("G")) + "</code>");
 			}
 
 			// Returns null when the state carries no hints, so callers render nothing instead of

@@ -19,11 +19,10 @@ namespace Hangfire.Batches.Dashboard
 
         public static NonEscapedString BatchId(this HtmlHelper html, string batchId, bool shorten = true)
         {
-            Guid guid;
             // Ids that parse as a Guid are cut to their first 8 characters plus an ellipsis unless
             // shorten is false; any other id is shown as "#" + id. The result is HTML-encoded
             // here, so callers must not encode it again.
-            return new NonEscapedString(html.HtmlEncode(Guid.TryParse(batchId, out guid) ? shorten ? batchId.Substring(0, 8) + "…" : batchId : "#" + batchId));
+            return new NonEscapedString(html.HtmlEncode(Guid.TryParse(batchId, out _) ? shorten ? batchId.Substring(0, 8) + "…" : batchId : "#" + batchId));
         }
 
         public static NonEscapedString BatchIdLink(this HtmlHelper helper, string batchId, bool shorten = true)

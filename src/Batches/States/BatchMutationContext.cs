@@ -26,7 +26,7 @@ namespace Hangfire.Batches.States
             if (batchedJobs == null) throw new ArgumentNullException("batchedJobs");
             if (batchedBatches == null) throw new ArgumentNullException("batchedBatches");
 
-            this.Storage = storage;
+            Storage = storage;
             Connection = connection;
             BatchId = batchId;
             BatchedJobs = batchedJobs;

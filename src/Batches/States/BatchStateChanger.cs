@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Hangfire.Annotations;
 using Hangfire.Batches.Client;
+using Hangfire.States;
 using Hangfire.Storage;
 // ReSharper disable StringLiteralTypo
 
@@ -33,11 +35,11 @@ namespace Hangfire.Batches.States
             : this(
                 new BatchStateMachine(
                     GlobalBatchFilters.BatchFilters,
-                    new Hangfire.States.StateMachine(GlobalBatchFilters.JobFilters)),
+                    new StateMachine(GlobalBatchFilters.JobFilters)),
                 new BatchFactory(
                     new BatchStateMachine(
                         GlobalBatchFilters.BatchFilters,
-                        new Hangfire.States.StateMachine(GlobalBatchFilters.JobFilters))))
+                        new StateMachine(GlobalBatchFilters.JobFilters))))
         {
         }
 
@@ -98,14 +100,14 @@ namespace Hangfire.Batches.States
                 {
                     // Caches for batch and job states read or created in this transaction, shared
                     // through CachedStateConnection.
-                    var jobStates = new System.Collections.Generic.Dictionary<string, Hangfire.States.IState>();
-                    var batchStates = new System.Collections.Generic.Dictionary<string, IBatchState>();
+                    var jobStates = new Dictionary<string, IState>();
+                    var batchStates = new Dictionary<string, IBatchState>();
 
                     var state = _stateMachine.ApplyState(
                         new ApplyBatchStateContext(
                             context,
                             new CachedStateConnection(context.Connection, jobStates, batchStates),
-                            transaction.AsJobStorageTransaction(),
+                            transaction,
                             data,
                             currentState));
 
@@ -141,8 +143,8 @@ namespace Hangfire.Batches.States
 
                 using (var transaction = context.Connection.CreateWriteTransaction().AsJobStorageTransaction())
                 {
-                    var jobStates = new System.Collections.Generic.Dictionary<string, Hangfire.States.IState>();
-                    var batchStates = new System.Collections.Generic.Dictionary<string, IBatchState>();
+                    var jobStates = new Dictionary<string, IState>();
+                    var batchStates = new Dictionary<string, IBatchState>();
 
                     // Nested batches are created in the same transaction before the parent's state
                     // is reapplied, so the caches hold them.
@@ -152,7 +154,7 @@ namespace Hangfire.Batches.States
                             new BatchCreateContext(
                                 context.Storage,
                                 context.Connection,
-                                transaction.AsJobStorageTransaction(),
+                                transaction,
                                 batch.BatchId,
                                 batch.Batch,
                                 batch.BatchedJobs,
@@ -166,13 +168,13 @@ namespace Hangfire.Batches.States
                         new ApplyBatchStateContext(
                             context.Storage,
                             new CachedStateConnection(context.Connection, jobStates, batchStates),
-                            transaction.AsJobStorageTransaction(),
+                            transaction,
                             context.BatchId,
                             data,
                             currentState,
                             currentState.IsFinal && currentState.Action != CreatedJobAction.Expire
                                 ? new BatchStartedState { Reason = $"Attached {context.BatchedJobs.Count + context.BatchedBatches.Count} new item(s)" }
-                                : (IBatchState)currentState,
+                                : currentState,
                             context.BatchedJobs,
                             context.BatchedBatches));
 
