@@ -28,7 +28,7 @@ namespace Hangfire.Batches.States
         }
 
         /// <summary>
-        /// The id of a job this job is waiting for.
+        /// The id of the job this batch is waiting for.
         /// </summary>
         [NotNull]
         public string AntecedentId { get; }

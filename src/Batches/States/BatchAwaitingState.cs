@@ -27,7 +27,7 @@ namespace Hangfire.Batches.States
         }
 
         /// <summary>
-        /// The id of a job this job is waiting for.
+        /// The id of the batch this batch is waiting for.
         /// </summary>
         [NotNull]
         public string ParentBatchId { get; }

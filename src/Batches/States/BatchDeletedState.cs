@@ -8,7 +8,7 @@ namespace Hangfire.Batches.States
 {
     /// <summary>
     /// A final state; jobs not yet processing are turned into deleted jobs by the election filter
-    /// above.
+    /// of BatchJobSupportAttribute.
     /// </summary>
     internal class BatchDeletedState : IBatchState
     {

@@ -141,8 +141,8 @@ namespace Hangfire.Batches.States
                     context.Transaction.PersistBatch(context.BatchId);
                 }
 
-                // Caches the state on the connection, presumably so that later steps sharing this
-                // connection see it before the transaction commits.
+                // Caches the state on the connection, so that later steps sharing this connection
+                // see it before the transaction commits.
                 if (!context.Connection.BatchStates.ContainsKey(context.BatchId))
                 {
                     context.Connection.BatchStates.Add(context.BatchId, context.NewState);
@@ -742,7 +742,7 @@ namespace Hangfire.Batches.States
             {
                 // The limited feature counts several sets with a cap of 1, which is enough because
                 // only "greater than zero" matters.
-                if (storage.HasFeature("Connection.GetSetCount.Limited"))
+                if (storage.HasFeature(JobStorageFeatures.Connection.LimitedGetSetCount))
                 {
                     // check batch state
                     var stateKeys = new[] {
