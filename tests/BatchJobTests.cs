@@ -14,12 +14,12 @@ namespace Hangfire.Batches.Tests
     public class BatchJobTests
     {
         private static readonly TimeSpan Later = TimeSpan.FromDays(1);
-        private readonly BatchFixture _f;
+        private readonly BatchFixture _fixture;
         private readonly BackgroundJobClient _client;
 
         public BatchJobTests(BatchFixture fixture)
         {
-            _f = fixture;
+            _fixture = fixture;
             _client = new BackgroundJobClient(fixture.Storage);
         }
 
@@ -43,24 +43,24 @@ namespace Hangfire.Batches.Tests
                 jobIds.Add(x.Enqueue(() => BatchFixture.Work()));
             }, "two jobs");
 
-            _f.WaitForBatch(batchId, "Succeeded");
-            Assert.All(jobIds, x => Assert.Equal(SucceededState.StateName, _f.JobState(x)));
+            _fixture.WaitForBatch(batchId, "Succeeded");
+            Assert.All(jobIds, x => Assert.Equal(SucceededState.StateName, _fixture.JobState(x)));
         }
 
         [Fact]
         public void Create_CompletesWhenAJobIsDeleted()
         {
             string later = null;
-            var batchId = new BatchJobClient(_f.Storage).StartNew(x =>
+            var batchId = new BatchJobClient(_fixture.Storage).StartNew(x =>
             {
                 x.Enqueue(() => BatchFixture.Work());
                 later = x.Schedule(() => BatchFixture.Work(), Later);
             });
-            Assert.Equal("Started", _f.BatchState(batchId).Name);
+            Assert.Equal("Started", _fixture.BatchState(batchId).Name);
 
             _client.Delete(later);
 
-            _f.WaitForBatch(batchId, "Completed");
+            _fixture.WaitForBatch(batchId, "Completed");
         }
 
         [Fact]
@@ -73,14 +73,14 @@ namespace Hangfire.Batches.Tests
                 child = x.StartNew(y => childJob = y.Schedule(() => BatchFixture.Work(), Later));
             });
 
-            _f.WaitForJob(parentJob, SucceededState.StateName);
-            Assert.Equal("Started", _f.BatchState(parent).Name);
-            Assert.Equal("Started", _f.BatchState(child).Name);
+            _fixture.WaitForJob(parentJob, SucceededState.StateName);
+            Assert.Equal("Started", _fixture.BatchState(parent).Name);
+            Assert.Equal("Started", _fixture.BatchState(child).Name);
 
             _client.Requeue(childJob);
 
-            _f.WaitForBatch(child, "Succeeded");
-            _f.WaitForBatch(parent, "Succeeded");
+            _fixture.WaitForBatch(child, "Succeeded");
+            _fixture.WaitForBatch(parent, "Succeeded");
         }
 
         [Fact]
@@ -91,12 +91,12 @@ namespace Hangfire.Batches.Tests
             var next = BatchJob.ContinueBatchWith(antecedent, x => x.Enqueue(() => BatchFixture.Work()));
             var onDeleted = BatchJob.ContinueBatchWith(
                 antecedent, x => x.Enqueue(() => BatchFixture.Work()), options: BatchContinuationOptions.OnlyOnDeletedState);
-            Assert.Equal("Awaiting", _f.BatchState(next).Name);
+            Assert.Equal("Awaiting", _fixture.BatchState(next).Name);
 
             _client.Requeue(antecedentJob);
 
-            _f.WaitForBatch(next, "Succeeded");
-            _f.WaitForBatch(onDeleted, "Deleted");
+            _fixture.WaitForBatch(next, "Succeeded");
+            _fixture.WaitForBatch(onDeleted, "Deleted");
         }
 
         [Fact]
@@ -104,11 +104,11 @@ namespace Hangfire.Batches.Tests
         {
             var jobId = _client.Schedule(() => BatchFixture.Work(), Later);
             var batchId = BatchJob.ContinueJobWith(jobId, x => x.Enqueue(() => BatchFixture.Work()));
-            Assert.Equal("AwaitingJob", _f.BatchState(batchId).Name);
+            Assert.Equal("AwaitingJob", _fixture.BatchState(batchId).Name);
 
             _client.Requeue(jobId);
 
-            _f.WaitForBatch(batchId, "Succeeded");
+            _fixture.WaitForBatch(batchId, "Succeeded");
         }
 
         [Fact]
@@ -117,8 +117,8 @@ namespace Hangfire.Batches.Tests
             string scheduled = null;
             var batchId = BatchJob.StartNew(x => scheduled = x.Schedule(() => BatchFixture.Work(), Later));
             var jobId = _client.ContinueBatchWith(batchId, () => BatchFixture.Work());
-            Assert.Equal(AwaitingBatchState.StateName, _f.JobState(jobId));
-            using (var connection = _f.Storage.GetConnection())
+            Assert.Equal(AwaitingBatchState.StateName, _fixture.JobState(jobId));
+            using (var connection = _fixture.Storage.GetConnection())
             {
                 var nextState = JsonConvert.DeserializeObject<IState>(
                     connection.GetStateData(jobId).Data["NextState"],
@@ -128,21 +128,21 @@ namespace Hangfire.Batches.Tests
 
             _client.Requeue(scheduled);
 
-            _f.WaitForJob(jobId, SucceededState.StateName);
+            _fixture.WaitForJob(jobId, SucceededState.StateName);
         }
 
         [Fact]
         public void Attach_RestartsASucceededBatch()
         {
             var batchId = BatchJob.StartNew(x => x.Enqueue(() => BatchFixture.Work()));
-            _f.WaitForBatch(batchId, "Succeeded");
+            _fixture.WaitForBatch(batchId, "Succeeded");
 
             string attached = null;
             Assert.True(BatchJob.Attach(batchId, x => attached = x.Schedule(() => BatchFixture.Work(), Later)));
-            Assert.Equal("Started", _f.BatchState(batchId).Name);
+            Assert.Equal("Started", _fixture.BatchState(batchId).Name);
 
             _client.Requeue(attached);
-            _f.WaitForBatch(batchId, "Succeeded");
+            _fixture.WaitForBatch(batchId, "Succeeded");
         }
 
         [Fact]
@@ -157,11 +157,11 @@ namespace Hangfire.Batches.Tests
             Assert.True(BatchJob.Cancel(awaiting));
             Assert.True(BatchJob.Cancel(started));
 
-            Assert.Equal("Deleted", _f.BatchState(awaiting).Name);
-            Assert.Equal(DeletedState.StateName, _f.JobState(waiting));
-            Assert.Equal("Deleted", _f.BatchState(started).Name);
+            Assert.Equal("Deleted", _fixture.BatchState(awaiting).Name);
+            Assert.Equal(DeletedState.StateName, _fixture.JobState(waiting));
+            Assert.Equal("Deleted", _fixture.BatchState(started).Name);
             _client.Requeue(due);
-            _f.WaitForJob(due, DeletedState.StateName);
+            _fixture.WaitForJob(due, DeletedState.StateName);
         }
 
         [Fact]
@@ -175,7 +175,7 @@ namespace Hangfire.Batches.Tests
             }));
 
             Assert.Equal("boom", ex.InnerException.Message);
-            using (var connection = _f.Storage.GetConnection())
+            using (var connection = _fixture.Storage.GetConnection())
             {
                 var batchId = connection.GetJobParameter(jobId, "BatchId").Trim('"');
                 Assert.Null(connection.GetBatch(batchId));

@@ -10,18 +10,18 @@ namespace Hangfire.Batches.Tests
     public class BatchRuleTests
     {
         private static readonly TimeSpan Later = TimeSpan.FromDays(1);
-        private readonly BatchFixture _f;
+        private readonly BatchFixture _fixture;
         private readonly BackgroundJobClient _client;
 
         public BatchRuleTests(BatchFixture fixture)
         {
-            _f = fixture;
+            _fixture = fixture;
             _client = new BackgroundJobClient(fixture.Storage);
         }
 
         private string[] History(string batchId)
         {
-            using (var connection = _f.Storage.GetConnection())
+            using (var connection = _fixture.Storage.GetConnection())
             {
                 return ((Hangfire.Storage.JobStorageConnection)connection).GetBatchStates(batchId).Select(x => x.Name).ToArray();
             }
@@ -31,7 +31,7 @@ namespace Hangfire.Batches.Tests
         public void ContinuationOfAFinishedBatch_RecordsTheAwaitingStateItPassedThrough()
         {
             var antecedent = BatchJob.StartNew(x => x.Enqueue(() => BatchFixture.Work()));
-            _f.WaitForBatch(antecedent, "Succeeded");
+            _fixture.WaitForBatch(antecedent, "Succeeded");
 
             var next = BatchJob.ContinueBatchWith(antecedent, x => x.Schedule(() => BatchFixture.Work(), Later));
             var skipped = BatchJob.ContinueBatchWith(
@@ -53,10 +53,10 @@ namespace Hangfire.Batches.Tests
                 jobAfterJob = x.ContinueJobWith(job, () => BatchFixture.Work());
             });
 
-            _f.WaitForBatch(afterBatch, "Succeeded");
-            _f.WaitForBatch(afterJob, "Succeeded");
-            _f.WaitForJob(jobAfterJob, SucceededState.StateName);
-            _f.WaitForBatch(parent, "Succeeded");
+            _fixture.WaitForBatch(afterBatch, "Succeeded");
+            _fixture.WaitForBatch(afterJob, "Succeeded");
+            _fixture.WaitForJob(jobAfterJob, SucceededState.StateName);
+            _fixture.WaitForBatch(parent, "Succeeded");
             Assert.Equal(new[] { "Succeeded", "Started" }, History(first));
         }
 
@@ -68,11 +68,11 @@ namespace Hangfire.Batches.Tests
 
             Assert.True(BatchJob.Attach(parent, x => child = x.StartNew(y => y.Enqueue(() => BatchFixture.Work()))));
 
-            _f.WaitForBatch(child, "Succeeded");
+            _fixture.WaitForBatch(child, "Succeeded");
             Assert.Equal(new[] { "Succeeded", "Started" }, History(child));
-            Assert.Equal("Started", _f.BatchState(parent).Name);
+            Assert.Equal("Started", _fixture.BatchState(parent).Name);
             _client.Requeue(scheduled);
-            _f.WaitForBatch(parent, "Succeeded");
+            _fixture.WaitForBatch(parent, "Succeeded");
         }
 
         [Fact]
@@ -88,21 +88,21 @@ namespace Hangfire.Batches.Tests
 
             _client.Delete(deleted);
 
-            _f.WaitForBatch(antecedent, "Completed");
-            _f.WaitForBatch(onCompletedOrDeleted, "Succeeded");
-            _f.WaitForJob(jobOnSucceeded, DeletedState.StateName);
-            _f.WaitForJob(jobOnCompleted, SucceededState.StateName);
+            _fixture.WaitForBatch(antecedent, "Completed");
+            _fixture.WaitForBatch(onCompletedOrDeleted, "Succeeded");
+            _fixture.WaitForJob(jobOnSucceeded, DeletedState.StateName);
+            _fixture.WaitForJob(jobOnCompleted, SucceededState.StateName);
         }
 
         [Fact]
         public void JobContinuationOfAFinishedBatch_MovesAtOnce()
         {
             var batchId = BatchJob.StartNew(x => x.Enqueue(() => BatchFixture.Work()));
-            _f.WaitForBatch(batchId, "Succeeded");
+            _fixture.WaitForBatch(batchId, "Succeeded");
 
             var jobId = _client.ContinueBatchWith(batchId, () => BatchFixture.Work(), new ScheduledState(Later));
 
-            Assert.Equal(ScheduledState.StateName, _f.JobState(jobId));
+            Assert.Equal(ScheduledState.StateName, _fixture.JobState(jobId));
         }
 
         [Fact]
@@ -126,24 +126,24 @@ namespace Hangfire.Batches.Tests
             var antecedent = BatchJob.StartNew(x => x.Schedule(() => BatchFixture.Work(), Later));
             var next = BatchJob.ContinueBatchWith(antecedent, x => x.Enqueue(() => BatchFixture.Work()));
 
-            using (var connection = _f.Storage.GetConnection())
+            using (var connection = _fixture.Storage.GetConnection())
             {
                 var state = new BatchStateChanger().ChangeState(new BatchStateChangeContext(
-                    _f.Storage, (Hangfire.Storage.JobStorageConnection)connection, next, new BatchStartedState(), null));
+                    _fixture.Storage, (Hangfire.Storage.JobStorageConnection)connection, next, new BatchStartedState(), null));
                 Assert.IsType<BatchStartedState>(state);
             }
 
-            _f.WaitForBatch(next, "Succeeded");
+            _fixture.WaitForBatch(next, "Succeeded");
         }
 
         [Fact]
         public void AttachWithNothing_LeavesTheBatchAlone()
         {
             var batchId = BatchJob.StartNew(x => x.Enqueue(() => BatchFixture.Work()));
-            _f.WaitForBatch(batchId, "Succeeded");
+            _fixture.WaitForBatch(batchId, "Succeeded");
 
             Assert.False(BatchJob.Attach(batchId, x => { }));
-            Assert.Equal("Succeeded", _f.BatchState(batchId).Name);
+            Assert.Equal("Succeeded", _fixture.BatchState(batchId).Name);
         }
     }
 }

@@ -13,13 +13,13 @@ namespace Hangfire.Batches.Tests
     public class DashboardTests
     {
         private static readonly TimeSpan Later = TimeSpan.FromDays(1);
-        private readonly BatchFixture _f;
+        private readonly BatchFixture _fixture;
         private readonly BackgroundJobClient _client;
         private readonly HttpClient _http;
 
         public DashboardTests(BatchFixture fixture)
         {
-            _f = fixture;
+            _fixture = fixture;
             _client = new BackgroundJobClient(fixture.Storage);
 
             _http = fixture.Dashboard;
@@ -51,7 +51,7 @@ namespace Hangfire.Batches.Tests
             _client.Delete(deleted);
             var cancelled = BatchJob.StartNew(x => x.Schedule(() => BatchFixture.Work(), Later));
             BatchJob.Cancel(cancelled);
-            _f.WaitForBatch(succeeded, "Succeeded");
+            _fixture.WaitForBatch(succeeded, "Succeeded");
 
             Assert.Matches("href=\"/hangfire/batches/started\">\\s*Batches", Get("/batches/started"));
             Assert.Contains("/batches/" + started + "\"", Get("/batches/started?count=1000"));
@@ -93,7 +93,7 @@ namespace Hangfire.Batches.Tests
 
             Post("/batches/actions/cancel/" + batchId);
 
-            Assert.Equal("Deleted", _f.BatchState(batchId).Name);
+            Assert.Equal("Deleted", _fixture.BatchState(batchId).Name);
         }
 
         [Fact]
@@ -105,7 +105,7 @@ namespace Hangfire.Batches.Tests
                 requeued = x.Enqueue(() => BatchFixture.Work());
                 deleted = x.Enqueue(() => BatchFixture.Work());
             });
-            _f.WaitForBatch(batchId, "Succeeded");
+            _fixture.WaitForBatch(batchId, "Succeeded");
 
             var page = Get("/batches/" + batchId + "/succeeded");
             Assert.Contains("value=\"" + requeued + "\"", page);
@@ -114,8 +114,8 @@ namespace Hangfire.Batches.Tests
             Post("/batches/delete", deleted);
             Post("/batches/requeue", requeued);
 
-            Assert.Equal(DeletedState.StateName, _f.JobState(deleted));
-            var history = _f.Storage.GetMonitoringApi().JobDetails(requeued).History;
+            Assert.Equal(DeletedState.StateName, _fixture.JobState(deleted));
+            var history = _fixture.Storage.GetMonitoringApi().JobDetails(requeued).History;
             Assert.Contains(history, x => x.StateName == EnqueuedState.StateName && x.Reason == "Triggered via Dashboard UI");
         }
 
@@ -131,7 +131,7 @@ namespace Hangfire.Batches.Tests
 
             Post("/jobs/awaiting-batch/enqueue", jobId);
 
-            _f.WaitForJob(jobId, SucceededState.StateName);
+            _fixture.WaitForJob(jobId, SucceededState.StateName);
         }
 
         [Fact]
